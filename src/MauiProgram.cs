@@ -41,6 +41,8 @@ namespace PC.doc_Connect_Maui
             builder.Services.AddSingleton<IFileService, FileService>();
             builder.Services.AddSingleton<ICloudService, CloudService>();
             builder.Services.AddSingleton<IDebugLogger, DebugLogger>();
+            // App starts its update check once at start.
+            builder.Services.AddSingleton<AutoUpdateService>();
             
             // Platform-spezifische Services
             builder.Services.AddSingleton<ISerialPortService, SerialPortService>();
