@@ -828,6 +828,9 @@ public partial class MainViewModel : ObservableObject
             settings.CurrentSyncMode = SyncMode.Sync;
 
             await _configurationService.SaveSettingsAsync(settings);
+            // The read closed the port; the login page writes the portal's data to the tester over
+            // it again.
+            await _serialPortService.OpenPortAsync(_connectedDevice!.PortName);
             await Shell.Current.GoToAsync("LoginPage");
         }
         catch (Exception ex)
