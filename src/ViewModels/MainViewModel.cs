@@ -332,7 +332,7 @@ public partial class MainViewModel : ObservableObject
     /// feeds progress and status events into the status line, and closes the port. For non-empty
     /// data it writes, copies and zips the file before marking the data as read from the tester.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanReadSecutestST))]
     private async Task ReadSecutestSTAsync()
     {
         try
