@@ -11,10 +11,10 @@ public partial class RegistrationViewModel : ObservableObject
     private readonly IConfigurationService _configurationService;
 
     [ObservableProperty] private string portalUrl = "https://portal.example";
-    [ObservableProperty] private string email = string.Empty;
-    [ObservableProperty] private string password = string.Empty;
-    [ObservableProperty] private string company = string.Empty;
-    [ObservableProperty] private string contact = string.Empty;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RegisterCommand))] private string email = string.Empty;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RegisterCommand))] private string password = string.Empty;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RegisterCommand))] private string company = string.Empty;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RegisterCommand))] private string contact = string.Empty;
     [ObservableProperty] private string street = string.Empty;
     [ObservableProperty] private string zip = string.Empty;
     [ObservableProperty] private string location = string.Empty;
