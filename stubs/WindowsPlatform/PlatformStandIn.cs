@@ -59,6 +59,11 @@ public sealed class PlatformStandIn
         Attach(window, new ElementStandIn(this), context);
         Shell = (Shell)window.Page!;
         Shell.Navigated += (_, _) => ShowCurrentPage();
+        // A switch to another shell element waits for its page, which the platform creates.
+        Shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Shell.CurrentItem)) Ui.Dispatch(ShowCurrentPage);
+        };
         Attach(Shell, new ShellStandIn(), context);
         ShowCurrentPage();
     }
@@ -145,29 +150,50 @@ public sealed class PlatformStandIn
         typeof(MauiProgram).Assembly.GetType(pageType) ?? throw new InvalidOperationException($"No page type '{pageType}'."))));
 
     /// <summary>Writes the current page: title, labels, entries, buttons and list items.</summary>
-    public Task Show() => Ui.Run(() =>
+    public async Task Show()
     {
-        _output.WriteLine($"== {Page.Title} ==");
+        foreach (var line in await Ui.Get(Screen))
+        {
+            _output.WriteLine(line);
+        }
+    }
+
+    /// <summary>Waits until the current page shows this text, as a user waits for a screen to fill.</summary>
+    public async Task WaitFor(string text, int seconds = 30)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !(await Ui.Get(Screen)).Any(line => line.Contains(text)); await Task.Delay(100))
+        {
+            if (DateTime.UtcNow > end)
+            {
+                throw new TimeoutException($"'{text}' did not appear on page '{Page.Title}' within {seconds} s.");
+            }
+        }
+    }
+
+    private List<string> Screen()
+    {
+        var lines = new List<string> { $"== {Page.Title} ==" };
         foreach (var element in Page.GetVisualTreeDescendants().OfType<VisualElement>().Where(IsShown))
         {
             switch (element)
             {
                 case Label { Text.Length: > 0 } label:
-                    _output.WriteLine($"  {label.Text}");
+                    lines.Add($"  {label.Text}");
                     break;
                 case Entry entry:
-                    _output.WriteLine($"  [{entry.Placeholder}: {(entry.IsPassword && entry.Text?.Length > 0 ? "***" : entry.Text)}]");
+                    lines.Add($"  [{entry.Placeholder}: {(entry.IsPassword && entry.Text?.Length > 0 ? "***" : entry.Text)}]");
                     break;
                 case Button button:
-                    _output.WriteLine($"  ({button.Text}){(button.IsEnabled ? "" : " disabled")}");
+                    lines.Add($"  ({button.Text}){(button.IsEnabled ? "" : " disabled")}");
                     break;
             }
         }
         foreach (var (view, selected) in ListItems())
         {
-            _output.WriteLine($"  {(selected ? "*" : "-")} {string.Join("  ", Texts(view))}");
+            lines.Add($"  {(selected ? "*" : "-")} {string.Join("  ", Texts(view))}");
         }
-    });
+        return lines;
+    }
 
     private static bool IsShown(VisualElement element) =>
         element.IsVisible && (element.Parent is not VisualElement parent || IsShown(parent));

@@ -2,7 +2,7 @@
  * Stand-in for the Windows platform: the start of the app on this machine. It runs the app and
  * reads typed actions, one a line, from standard input (see README):
  *   show | tap TEXT | type PLACEHOLDER = TEXT | item TEXT | double TEXT | answer yes|no
- *   pick PATH | pick cancel | open PAGE-TYPE | back | quit        (a line starting with # is skipped)
+ *   pick PATH | pick cancel | wait TEXT | open PAGE-TYPE | back | quit   (a line starting with # is skipped)
  */
 using WindowsPlatform;
 
@@ -29,6 +29,7 @@ while (!platform.Terminated.IsCompleted && Console.ReadLine()?.Trim() is { } lin
             "double" => platform.TapItem(argument, taps: 2),
             "answer" => Queue(() => platform.Answers.Enqueue(argument == "yes")),
             "pick" => Queue(() => platform.FilePicks.Enqueue(argument == "cancel" ? null : argument)),
+            "wait" => platform.WaitFor(argument),
             "open" => platform.Open(argument),
             "back" => platform.Ui.Run(() => platform.Shell.GoToAsync("..")),
             "quit" => platform.Ui.Run(() => Application.Current!.Quit()),

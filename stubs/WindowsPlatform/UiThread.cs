@@ -31,18 +31,22 @@ public sealed class UiThread : SynchronizationContext, IDispatcherProvider, IDis
     public override void Send(SendOrPostCallback d, object? state) => Run(() => d(state)).GetAwaiter().GetResult();
 
     /// <summary>Runs the action on this thread and completes when it has run.</summary>
-    public Task Run(Action action) => Run(() => { action(); return Task.CompletedTask; });
+    public Task Run(Action action) => Get(() => { action(); return true; });
 
     /// <summary>Runs the asynchronous action on this thread and completes when it has finished.</summary>
-    public Task Run(Func<Task> action)
+    public Task Run(Func<Task> action) => Get(async () => { await action(); return true; });
+
+    /// <summary>Gets a value on this thread.</summary>
+    public Task<T> Get<T>(Func<T> value) => Get(() => Task.FromResult(value()));
+
+    private Task<T> Get<T>(Func<Task<T>> action)
     {
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         _queue.Add(async () =>
         {
             try
             {
-                await action();
-                done.SetResult();
+                done.SetResult(await action());
             }
             catch (Exception ex)
             {
