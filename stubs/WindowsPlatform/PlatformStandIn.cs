@@ -152,16 +152,19 @@ public sealed class PlatformStandIn
     /// <summary>Writes the current page: title, labels, entries, buttons and list items.</summary>
     public async Task Show()
     {
-        foreach (var line in await Ui.Get(Screen))
+        foreach (var line in await ReadScreen())
         {
             _output.WriteLine(line);
         }
     }
 
+    /// <summary>The lines that Show writes.</summary>
+    public Task<List<string>> ReadScreen() => Ui.Get(Screen);
+
     /// <summary>Waits until the current page shows this text, as a user waits for a screen to fill.</summary>
     public async Task WaitFor(string text, int seconds = 30)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !(await Ui.Get(Screen)).Any(line => line.Contains(text)); await Task.Delay(100))
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !(await ReadScreen()).Any(line => line.Contains(text)); await Task.Delay(100))
         {
             if (DateTime.UtcNow > end)
             {
