@@ -10,13 +10,8 @@ public class AccountTests
     [Fact]
     public async Task Job9_The_login_after_an_SII_read_lists_the_users_customers_and_saves_the_one_chosen()
     {
-        await using var app = new AppSession();
-        await app.WithPortal();
-        app.Start();
-        await app.OpenLogin(SyncMode.PsFileSync);
+        await using var app = await LoginToCustomers();
 
-        await app.Login();
-        await app.Platform.WaitFor("2 Kunden geladen");
         var screen = await app.Screen();
         Assert.StartsWith("== Kundenauswahl ==", screen);
         Assert.Contains("* 4711  Müller GmbH\n  - 0815  Schmidt KG", screen);
@@ -38,12 +33,7 @@ public class AccountTests
     [Fact]
     public async Task Customer_load_that_fails_alerts_and_keeps_the_list()
     {
-        await using var app = new AppSession();
-        await app.WithPortal();
-        app.Start();
-        await app.OpenLogin(SyncMode.PsFileSync);
-        await app.Login();
-        await app.Platform.WaitFor("2 Kunden geladen");
+        await using var app = await LoginToCustomers();
 
         await app.Platform.App.Services.GetRequiredService<ICloudService>().LogoutAsync();
         var customers = await app.ViewModel<CustomerSelectionViewModel>();
@@ -51,6 +41,18 @@ public class AccountTests
 
         Assert.Equal(["Fehler: Fehler beim Laden der Kundendaten: Unauthorized"], app.Platform.Alerts);
         Assert.Contains("* 4711  Müller GmbH", await app.Screen());
+    }
+
+    /// <summary>Signs in with PsFileSync stored, which hands over to the loaded customer page.</summary>
+    private static async Task<AppSession> LoginToCustomers()
+    {
+        var app = new AppSession();
+        await app.WithPortal();
+        app.Start();
+        await app.OpenLogin(SyncMode.PsFileSync);
+        await app.Login();
+        await app.Platform.WaitFor("2 Kunden geladen");
+        return app;
     }
 
     [Fact]

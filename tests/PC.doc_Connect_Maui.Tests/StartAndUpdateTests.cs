@@ -23,11 +23,7 @@ public class StartAndUpdateTests
     [Fact]
     public async Task Job15_A_newer_version_is_downloaded_and_its_installer_extracted()
     {
-        await using var app = new AppSession();
-        var installer = Path.Combine(app.Home, "PcDocConnect-Setup.exe");
-        File.WriteAllText(installer, "setup 1.1.0");
-        await app.WithPortal("--https", "443", "--update-version", "1.1.0", "--update-installer", installer);
-        app.Start();
+        await using var app = await StartWithUpdate("1.1.0");
 
         await app.WaitForLog("AutoUpdate: Update ready for next launch");
         Assert.Equal("setup 1.1.0", File.ReadAllText(Path.Combine(UpdateFolder(app), "PcDocConnect-Update.exe")));
@@ -37,14 +33,20 @@ public class StartAndUpdateTests
     [Fact]
     public async Task Update_check_with_the_same_version_does_nothing()
     {
-        await using var app = new AppSession();
-        var installer = Path.Combine(app.Home, "PcDocConnect-Setup.exe");
-        File.WriteAllText(installer, "setup 1.0.0");
-        await app.WithPortal("--https", "443", "--update-version", "1.0.0", "--update-installer", installer);
-        app.Start();
+        await using var app = await StartWithUpdate("1.0.0");
 
         Assert.Contains("AutoUpdate: No update (remote=1.0.0 current=1.0.0)", await app.WaitForLog("AutoUpdate: No update"));
         Assert.False(Directory.Exists(UpdateFolder(app)));
+    }
+
+    /// <summary>Starts the app with this version, and its installer, on the update source.</summary>
+    private static async Task<AppSession> StartWithUpdate(string version)
+    {
+        var app = new AppSession();
+        var installer = Path.Combine(app.Home, "PcDocConnect-Setup.exe");
+        File.WriteAllText(installer, $"setup {version}");
+        await app.WithPortal("--https", "443", "--update-version", version, "--update-installer", installer);
+        return app.Start();
     }
 
     private static string UpdateFolder(AppSession app) => Path.Combine(app.Home, ".local", "share", "PcDocConnect", "Update");
