@@ -100,24 +100,24 @@ public sealed class PlatformStandIn
 
     // --- The user's actions, each run on the UI thread until it has finished ---
 
-    /// <summary>Taps the button with this text, or the only one containing it, as a click would.</summary>
+    /// <summary>Taps the button with this text, or the first one containing it, as a click would.</summary>
     public Task Tap(string text) => Ui.Run(async () =>
     {
         var button = Find<Button>(b => b.Text?.Trim() == text.Trim())
             ?? Find<Button>(b => b.Text?.Contains(text, StringComparison.OrdinalIgnoreCase) == true)
             ?? throw new InvalidOperationException($"No button '{text}' on page '{Page.Title}'.");
-        if (!button.IsEnabled || !button.IsVisible)
+        if (!button.IsEnabled)
         {
-            _output.WriteLine($"[tap] '{button.Text}' is {(button.IsVisible ? "disabled" : "hidden")}");
+            _output.WriteLine($"[tap] '{button.Text}' is disabled");
             return;
         }
-        if (button.Command is IAsyncRelayCommand command)
+        if (button.Command == null)
         {
-            await command.ExecuteAsync(button.CommandParameter);
+            ((IButtonController)button).SendClicked();
         }
         else
         {
-            ((IButtonController)button).SendClicked();
+            await Execute(button.Command, button.CommandParameter);
         }
     });
 
@@ -135,15 +135,21 @@ public sealed class PlatformStandIn
         var item = ListItems().FirstOrDefault(i => Texts(i.View).Any(t => t.Contains(text, StringComparison.OrdinalIgnoreCase))).View
             ?? throw new InvalidOperationException($"No list item '{text}' on page '{Page.Title}'.");
         var gesture = item.GestureRecognizers.OfType<TapGestureRecognizer>().First(g => g.NumberOfTapsRequired == taps);
-        if (gesture.Command is IAsyncRelayCommand command)
+        await Execute(gesture.Command, gesture.CommandParameter);
+    });
+
+    /// <summary>Runs a command and, when it is asynchronous, waits until it has finished.</summary>
+    private static async Task Execute(System.Windows.Input.ICommand command, object? parameter)
+    {
+        if (command is IAsyncRelayCommand asyncCommand)
         {
-            await command.ExecuteAsync(gesture.CommandParameter);
+            await asyncCommand.ExecuteAsync(parameter);
         }
         else
         {
-            gesture.Command?.Execute(gesture.CommandParameter);
+            command.Execute(parameter);
         }
-    });
+    }
 
     /// <summary>Pushes a page that the app registers, by its full type name.</summary>
     public Task Open(string pageType) => Ui.Run(() => Shell.Navigation.PushAsync((Page)App.Services.GetRequiredService(
