@@ -28,8 +28,6 @@ public sealed class UiThread : SynchronizationContext, IDispatcherProvider, IDis
 
     public override void Post(SendOrPostCallback d, object? state) => _queue.Add(() => d(state));
 
-    public override void Send(SendOrPostCallback d, object? state) => Run(() => d(state)).GetAwaiter().GetResult();
-
     /// <summary>Runs the action on this thread and completes when it has run.</summary>
     public Task Run(Action action) => Get(() => { action(); return true; });
 
