@@ -32,6 +32,8 @@ public sealed class AppSession : IAsyncDisposable
     public string PortalUrl { get; private set; } = "http://127.0.0.1:1";
     public StringWriter Output { get; } = new();
     public PlatformStandIn Platform { get; private set; } = null!;
+    /// <summary>Where stubs/attach lets a tester link its serial line; null outside it.</summary>
+    public static string? SerialLink => Environment.GetEnvironmentVariable("PCDOC_SERIAL_LINK");
     public IConfigurationService Settings => Platform.App.Services.GetRequiredService<IConfigurationService>();
 
     public AppSession()
@@ -48,7 +50,7 @@ public sealed class AppSession : IAsyncDisposable
     /// <summary>Attaches the tester stand-in with this model and memory.</summary>
     public async Task WithTester(string model = "SECUTEST ST", string version = "3.25", string memory = Memory)
     {
-        var link = Environment.GetEnvironmentVariable("PCDOC_SERIAL_LINK")
+        var link = SerialLink
             ?? throw new InvalidOperationException("Run the tests through stubs/attach (see README).");
         File.WriteAllText(MemoryFile, memory);
         var tester = Run("python3", Path.Combine(Root, "stubs", "Tester", "tester.py"),
@@ -76,9 +78,7 @@ public sealed class AppSession : IAsyncDisposable
         return this;
     }
 
-    public Task<T> OnUi<T>(Func<T> value) => Platform.Ui.Get(value);
-
-    public Task<T> ViewModel<T>() => OnUi(() => (T)Platform.Page.BindingContext);
+    public Task<T> ViewModel<T>() => Platform.Ui.Get(() => (T)Platform.Page.BindingContext);
 
     public async Task<string> Screen() => string.Join("\n", await Platform.ReadScreen());
 
@@ -134,7 +134,7 @@ public sealed class AppSession : IAsyncDisposable
             process.Kill(entireProcessTree: true);
             await process.WaitForExitAsync();
         }
-        if (Environment.GetEnvironmentVariable("PCDOC_SERIAL_LINK") is { } link)
+        if (SerialLink is { } link)
         {
             File.Delete(link);
         }

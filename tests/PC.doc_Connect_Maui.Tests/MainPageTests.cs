@@ -46,7 +46,7 @@ public class MainPageTests
         Assert.StartsWith("== PC.doc-Connect ==", await app.Screen());
 
         var tester = app.Platform.App.Services.GetRequiredService<ISerialPortService>();
-        await tester.OpenPortAsync(Environment.GetEnvironmentVariable("PCDOC_SERIAL_LINK")!);
+        await tester.OpenPortAsync(AppSession.SerialLink!);
         await app.Platform.Tap("Beenden");
         Assert.True(app.Platform.Terminated.IsCompleted);
         Assert.False(tester.IsPortOpen);

@@ -172,7 +172,7 @@ public class TransferTests
         Assert.True(File.Exists(Path.Combine(app.PortalStore, "known@firma.example", "Upload.zip")));
 
         File.WriteAllText(app.MemoryFile, Changed);
-        await tester.OpenPortAsync(Environment.GetEnvironmentVariable("PCDOC_SERIAL_LINK")!);
+        await tester.OpenPortAsync(AppSession.SerialLink!);
         var sync = await cloud.SyncDataAsync(credentials, upload, tester);
         Assert.True(sync.Success, sync.ErrorMessage);
         Assert.Equal(AppSession.Memory.Split('\n'), sync.Data);
