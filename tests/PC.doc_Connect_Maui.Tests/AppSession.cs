@@ -48,13 +48,13 @@ public sealed class AppSession : IAsyncDisposable
     }
 
     /// <summary>Attaches the tester stand-in with this model and memory.</summary>
-    public async Task WithTester(string model = "SECUTEST ST", string version = "3.25", string memory = Memory)
+    public async Task WithTester(string model = "SECUTEST ST", string software = "V 3.25 / 28.05.21 - 1", string memory = Memory)
     {
         var link = SerialLink
             ?? throw new InvalidOperationException("Run the tests through stubs/attach (see README).");
         File.WriteAllText(MemoryFile, memory);
         var tester = Run("python3", Path.Combine(Root, "stubs", "Tester", "tester.py"),
-            "--model", model, "--version", version, "--memory", MemoryFile, "--link", link);
+            "--model", model, "--software", software, "--memory", MemoryFile, "--link", link);
         await ReadLineStartingWith(tester, "ready");
     }
 

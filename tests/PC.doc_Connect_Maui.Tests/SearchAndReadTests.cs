@@ -52,7 +52,7 @@ public class SearchAndReadTests
     public async Task Search_refuses_an_S4_family_tester_with_software_below_3()
     {
         await using var app = new AppSession();
-        await app.WithTester(version: "2.10");
+        await app.WithTester(software: "V 2.10 / 01.02.19 - 1");
         app.Start();
 
         await app.Platform.Tap("Suche SECUTEST");

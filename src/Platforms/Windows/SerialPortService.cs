@@ -232,16 +232,16 @@ public class SerialPortService : ISerialPortService
                 if (isS4Device)
                 {
                     // The reply is split on semicolons. With at least five fields, the text before
-                    // the first dot of field index 4 is read as the major version, and a value
-                    // below 3 rejects the device. If that text is not a plain integer, or there
-                    // are fewer fields, the device is kept.
+                    // the first dot of the software version in field index 3, without its leading
+                    // V, is read as the major version, and a value below 3 rejects the device. If
+                    // that text is not a plain integer, or there are fewer fields, the device is kept.
                     var parts = response.Split(';');
                     if (parts.Length >= 5)
                     {
                         // PART_3 (index 3) is SW version: "V 3.25 / 28.05.21 - 1"
                         var versionPart = parts[3].Trim();
                         // Parse to get major version number
-                        var versionNumbers = parts[4].Trim().Split('.');
+                        var versionNumbers = versionPart.TrimStart('V', ' ').Split('.');
                         if (versionNumbers.Length > 0 && int.TryParse(versionNumbers[0], out int majorVersion) && majorVersion < 3)
                         {
                             await ClosePortAsync();
