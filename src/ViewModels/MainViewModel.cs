@@ -430,11 +430,12 @@ public partial class MainViewModel : ObservableObject
             }
             catch (Exception exDb)
             {
-                // Logs the exception details and rethrows. The outer catch then shows the alert,
-                // after the finally block has removed the handlers.
+                // Logs the exception details, closes the port and rethrows. The outer catch then
+                // shows the alert, after the finally block has removed the handlers.
                 _logger.Log($"❌ ReadDatabaseAsync EXCEPTION: {exDb.GetType().Name}");
                 _logger.Log($"Exception message: {exDb.Message}");
                 _logger.Log($"Stack trace: {exDb.StackTrace}");
+                await _serialPortService.ClosePortAsync();
                 throw;
             }
             finally

@@ -48,7 +48,7 @@ public sealed class AppSession : IAsyncDisposable
     }
 
     /// <summary>Attaches the tester stand-in with this model and memory.</summary>
-    public async Task WithTester(string model = "SECUTEST ST", string software = "V 3.25 / 28.05.21 - 1", string memory = Memory)
+    public async Task<Process> WithTester(string model = "SECUTEST ST", string software = "V 3.25 / 28.05.21 - 1", string memory = Memory)
     {
         var link = SerialLink
             ?? throw new InvalidOperationException("Run the tests through stubs/attach (see README).");
@@ -56,6 +56,7 @@ public sealed class AppSession : IAsyncDisposable
         var tester = Run("python3", Path.Combine(Root, "stubs", "Tester", "tester.py"),
             "--model", model, "--software", software, "--memory", MemoryFile, "--link", link);
         await ReadLineStartingWith(tester, "ready");
+        return tester;
     }
 
     /// <summary>Starts the portal stand-in with a user known@firma.example (password geheim) and customers.</summary>

@@ -1,4 +1,5 @@
 using PC.doc_Connect_Maui.Models;
+using PC.doc_Connect_Maui.Services;
 using PC.doc_Connect_Maui.ViewModels;
 
 namespace PC.doc_Connect_Maui.Tests;
@@ -96,6 +97,27 @@ public class SearchAndReadTests
         Assert.Equal(["Fehler: Keine Daten vom Secutest"], app.Platform.Alerts);
         Assert.False(File.Exists(Path.Combine(app.AppData, "SecuFile.zip")));
         Assert.Contains("(Daten => Portal) disabled", await app.Screen());
+    }
+
+    [Fact]
+    public async Task Reading_a_tester_unplugged_during_the_read_alerts_and_closes_the_port()
+    {
+        await using var app = new AppSession();
+        var tester = await app.WithTester();
+        app.Start();
+        await app.Platform.Tap("Suche SECUTEST");
+        var port = app.Platform.App.Services.GetRequiredService<ISerialPortService>();
+        var waiting = new TaskCompletionSource();
+        port.ReadStatusChanged += status => waiting.TrySetResult();
+
+        var read = app.Platform.Tap("SECUTEST/SECULIFE|ST => Daten");
+        await waiting.Task;
+        await Task.Delay(2000); // the memory has arrived; the read waits 3 s for more
+        tester.Kill();
+        await read; // an unplugged line reads as nothing ever arriving, until the 5-minute limit
+
+        Assert.StartsWith("Fehler: Fehler beim Lesen der Daten:", Assert.Single(app.Platform.Alerts));
+        Assert.False(port.IsPortOpen);
     }
 
     [Fact]
