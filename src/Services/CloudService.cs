@@ -655,6 +655,8 @@ public class CloudService : ICloudService
             await _fileService.WriteBytesAsync(downloadZipPath, downloadResult.Data);
             
             var extractDir = Path.Combine(tempDir, "SyncData");
+            // Ein von einem abgebrochenen Sync übrig gebliebener Ordner wird zuerst gelöscht
+            await _fileService.DeleteDirectoryAsync(extractDir, true);
             await _fileService.ExtractZipArchiveAsync(downloadZipPath, extractDir);
             
             // Lade alle Dateien und sammle nicht-leere Zeilen

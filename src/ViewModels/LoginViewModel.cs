@@ -366,8 +366,9 @@ public partial class LoginViewModel : ObservableObject
 
             // Extract the ZIP file
             var extractDir = Path.Combine(dataDir, "SyncData");
-            // Extracts into a fixed SyncData folder that is deleted again below, after the write
-            // attempt.
+            // Extracts into a fixed SyncData folder that is deleted first, in case a failed sync
+            // left it, and again below, after the write attempt.
+            await _fileService.DeleteDirectoryAsync(extractDir, true);
             await _fileService.ExtractZipArchiveAsync(downloadZipPath, extractDir);
 
             // Read extracted data

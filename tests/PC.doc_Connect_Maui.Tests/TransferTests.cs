@@ -101,6 +101,9 @@ public class TransferTests
         app.Start();
         await app.ReadTester();
         File.WriteAllText(app.MemoryFile, Changed);
+        // A failed sync before this one left its folder behind.
+        Directory.CreateDirectory(Path.Combine(app.AppData, "SyncData"));
+        File.WriteAllText(Path.Combine(app.AppData, "SyncData", "old.secu"), "<OLD/>");
 
         await app.Platform.Tap("Daten => Portal => Secutest");
         Assert.Equal(SyncMode.Sync, app.Settings.GetSettings().CurrentSyncMode);
@@ -172,6 +175,9 @@ public class TransferTests
         Assert.True(File.Exists(Path.Combine(app.PortalStore, "known@firma.example", "Upload.zip")));
 
         File.WriteAllText(app.MemoryFile, Changed);
+        // A failed sync before this one left its folder behind.
+        Directory.CreateDirectory(Path.Combine(app.AppData, "SyncData"));
+        File.WriteAllText(Path.Combine(app.AppData, "SyncData", "old.secu"), "<OLD/>");
         await tester.OpenPortAsync(AppSession.SerialLink!);
         var sync = await cloud.SyncDataAsync(credentials, upload, tester);
         Assert.True(sync.Success, sync.ErrorMessage);
