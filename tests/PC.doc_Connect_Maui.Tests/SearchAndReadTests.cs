@@ -21,6 +21,16 @@ public class SearchAndReadTests
         Assert.Contains("(SECUTEST/SECULIFE|ST => Daten)\n", screen);
         Assert.Contains("(SECUTEST SII/ SIII => Daten) disabled", screen);
         Assert.Equal("AB123456", app.Settings.GetSettings().LastDeviceSerialNumber);
+
+        // A new search disables the read while it runs.
+        var main = await app.ViewModel<MainViewModel>();
+        Task search = Task.CompletedTask;
+        Assert.False(await app.Platform.Ui.Get(() =>
+        {
+            search = main.SearchSecutestCommand.ExecuteAsync(null);
+            return main.ReadSecutestSTCommand.CanExecute(null);
+        }));
+        await search;
     }
 
     [Fact]
