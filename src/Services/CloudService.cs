@@ -268,8 +268,8 @@ public class CloudService : ICloudService
             var content = new StreamContent(new MemoryStream(fileBytes));
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
-            // Der Query-Parameter wird ohne URL-Encoding angehängt
-            var url = $"/ValviViaService/UploadFile?file={fileName}";
+            // Der Query-Parameter wird URL-kodiert angehängt
+            var url = $"/ValviViaService/UploadFile?file={Uri.EscapeDataString(fileName)}";
             
             // Normalisiere Basis-URL
             var baseUrl = PortalUrl;
@@ -351,8 +351,8 @@ public class CloudService : ICloudService
             // Das Portal erwartet nur den Dateinamen im Query-Parameter
             var fileNameOnly = Path.GetFileName(fileName);
             
-            // Der Query-Parameter wird ohne URL-Encoding angehängt
-            var url = $"/ValviViaService/GetStatus?file={fileNameOnly}";
+            // Der Query-Parameter wird URL-kodiert angehängt
+            var url = $"/ValviViaService/GetStatus?file={Uri.EscapeDataString(fileNameOnly)}";
             
             // Normalisiere Basis-URL
             var baseUrl = PortalUrl;
