@@ -279,7 +279,7 @@ public class CloudService : ICloudService
             // Kombiniere Basis-URL mit relativer URL
             var fullUrl = baseUrl + url;
 
-            using var httpClient = new HttpClient();
+            using var httpClient = new HttpClient { Timeout = _httpClient.Timeout };
             using var request = new HttpRequestMessage(HttpMethod.Put, fullUrl)
             {
                 Content = content
