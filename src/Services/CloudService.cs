@@ -318,8 +318,9 @@ public class CloudService : ICloudService
 
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             // WICHTIG: Content-Type muss auf "application/octet-stream" gesetzt werden
-            // Verwende TryAddWithoutValidation, da Content-Type ein spezieller Header ist
-            request.Headers.TryAddWithoutValidation("Content-Type", "application/octet-stream");
+            // Content-Type ist ein Content-Header, daher wird er an einem leeren Inhalt gesetzt
+            request.Content = new ByteArrayContent(Array.Empty<byte>());
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             if (!string.IsNullOrEmpty(_sessionCookie))
             {
                 // Cookie muss als Header gesetzt werden
@@ -419,7 +420,8 @@ public class CloudService : ICloudService
 
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             // WICHTIG: Content-Type muss auf "application/octet-stream" gesetzt werden
-            request.Headers.TryAddWithoutValidation("Content-Type", "application/octet-stream");
+            request.Content = new ByteArrayContent(Array.Empty<byte>());
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             if (!string.IsNullOrEmpty(_sessionCookie))
             {
                 request.Headers.Add("Cookie", _sessionCookie);
