@@ -641,6 +641,11 @@ public class CloudService : ICloudService
                 attempt++;
             }
 
+            if (attempt >= maxAttempts)
+            {
+                return CloudOperationResult<List<string>>.Failed("Timeout beim Sync (20 Minuten überschritten)");
+            }
+
             // Step 3: Download mit _get Suffix
             var downloadFileName = fileName.Replace(".zip", "_get.zip");
             
