@@ -225,7 +225,7 @@ public class FileService : IFileService
             var options = new PickOptions
             {
                 PickerTitle = title ?? "Datei auswählen / Select File",
-                FileTypes = allowedExtensions.Length > 0 ? customFileType : FilePickerFileType.Images
+                FileTypes = allowedExtensions.Length > 0 ? customFileType : null
             };
 
             // A cancelled pick yields a null result and so returns null; any exception also
