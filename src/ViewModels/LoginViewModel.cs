@@ -217,6 +217,8 @@ public partial class LoginViewModel : ObservableObject
 
             if (!uploadResult.Success)
             {
+                StatusText = string.Empty;
+                IsStatusVisible = false;
                 await Shell.Current.DisplayAlert("Fehler", uploadResult.ErrorMessage ?? "Upload fehlgeschlagen", "OK");
                 return;
             }
