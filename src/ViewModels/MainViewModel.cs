@@ -560,10 +560,12 @@ public partial class MainViewModel : ObservableObject
 
             // The first zip, not the sync zip, becomes _dataFilePath. _dataIsFromST is set before
             // IsDataRead, so the can-execute re-query raised by IsDataRead already sees it and can
-            // enable Sync.
+            // enable Sync; when an external-program read already set IsDataRead, no change is
+            // raised, so Sync is re-queried here.
             _dataFilePath = zipPath;
             _dataIsFromST = true;
             IsDataRead = true;
+            SyncCommand.NotifyCanExecuteChanged();
             IsSyncButtonVisible = true;
             StatusText = "";
             IsStatusVisible = false;
