@@ -675,7 +675,7 @@ public partial class MainViewModel : ObservableObject
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal
             };
 
-            var process = System.Diagnostics.Process.Start(processInfo);
+            using var process = System.Diagnostics.Process.Start(processInfo);
 
             if (process != null)
             {
