@@ -101,9 +101,7 @@ public class TransferTests
         app.Start();
         await app.ReadTester();
         File.WriteAllText(app.MemoryFile, Changed);
-        // A failed sync before this one left its folder behind.
-        Directory.CreateDirectory(Path.Combine(app.AppData, "SyncData"));
-        File.WriteAllText(Path.Combine(app.AppData, "SyncData", "old.secu"), "<OLD/>");
+        LeaveSyncDataOfAFailedSync(app);
 
         await app.Platform.Tap("Daten => Portal => Secutest");
         Assert.Equal(SyncMode.Sync, app.Settings.GetSettings().CurrentSyncMode);
@@ -112,6 +110,13 @@ public class TransferTests
 
         Assert.Contains("Synchronisation: Sollen die Daten im Secutest von diesen Stammdaten überschrieben werden?", app.Platform.Alerts);
         return app;
+    }
+
+    /// <summary>Leaves the SyncData folder that a failed sync before this one left behind.</summary>
+    private static void LeaveSyncDataOfAFailedSync(AppSession app)
+    {
+        Directory.CreateDirectory(Path.Combine(app.AppData, "SyncData"));
+        File.WriteAllText(Path.Combine(app.AppData, "SyncData", "old.secu"), "<OLD/>");
     }
 
     [Fact]
@@ -175,9 +180,7 @@ public class TransferTests
         Assert.True(File.Exists(Path.Combine(app.PortalStore, "known@firma.example", "Upload.zip")));
 
         File.WriteAllText(app.MemoryFile, Changed);
-        // A failed sync before this one left its folder behind.
-        Directory.CreateDirectory(Path.Combine(app.AppData, "SyncData"));
-        File.WriteAllText(Path.Combine(app.AppData, "SyncData", "old.secu"), "<OLD/>");
+        LeaveSyncDataOfAFailedSync(app);
         await tester.OpenPortAsync(AppSession.SerialLink!);
         var sync = await cloud.SyncDataAsync(credentials, upload, tester);
         Assert.True(sync.Success, sync.ErrorMessage);
