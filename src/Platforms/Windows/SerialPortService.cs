@@ -440,7 +440,7 @@ public class SerialPortService : ISerialPortService
         {
             ReadStatusChanged?.Invoke("Warte auf Gerät...");
 
-            // Varianz-Q1 (S) - Initial delay to allow device to start sending
+            // Initial delay to allow device to start sending
             await Task.Delay(ReadTimeoutS4);
 
             var sBuffer = new StringBuilder();
@@ -453,20 +453,20 @@ public class SerialPortService : ISerialPortService
             // from just after the initial 500 ms wait.
             var lastDataTime = DateTime.UtcNow;
 
-            // Varianz-Q2 (S) - Read while data is available
+            // Read while data is available
             int bAvail = _serialPort.BytesToRead;
 
             // Each round reads everything buffered, sleeps 100 ms and checks the count again; the
             // loop ends only through the three break conditions below.
             while (true)
             {
-                // Varianz-Q3 (S) - Process available data
+                // Process available data
                 if (bAvail > 0)
                 {
                     blockNumber++;
                     lastDataTime = DateTime.UtcNow;
 
-                    // Varianz-U2 (L) - Read data directly into buffer
+                    // Read data directly into buffer
                     byte[] buffer = new byte[bAvail];
                     // Read may return fewer bytes than bAvail, so only bytesRead bytes are
                     // decoded.
@@ -498,10 +498,10 @@ public class SerialPortService : ISerialPortService
                     }
                 }
 
-                // Varianz-Q3a (S) - Wait between reads (mStepWaitTime)
+                // Wait between reads
                 await Task.Delay(100); // 100ms wait time
 
-                // Varianz-U1 (S) - Get available bytes again
+                // Get available bytes again
                 bAvail = _serialPort.BytesToRead;
 
                 // Check for no data received
