@@ -134,7 +134,7 @@ public class SerialPortService : ISerialPortService
                     // Ignore
                 }
 
-                _serialPort!.WriteLine("IDN?");
+                _serialPort.WriteLine("IDN?");
                 await Task.Delay(100);
             }
 
@@ -263,9 +263,8 @@ public class SerialPortService : ISerialPortService
             await ClosePortAsync();
             return null;
         }
-        catch (Exception ex)
+        catch
         {
-            _ = ex;
             await ClosePortAsync();
             return null;
         }
@@ -651,7 +650,7 @@ public class SerialPortService : ISerialPortService
                 {
                     // Anything the device sends between lines is drained and dropped. Since the
                     // read loop waits for 3 s of silence, each such reply pauses the upload.
-                    var echo = await ReadSerialPortDataAsync();
+                    await ReadSerialPortDataAsync();
                 }
 
                 // Use Write instead of WriteLine to prevent \r\n
