@@ -31,7 +31,7 @@ public class SerialPortService : ISerialPortService
     private const int BaudRateSII = 9600;
     /// <summary>
     /// ReadTimeoutS4 also sets the initial wait in ReadSerialPortDataAsync, and ReadTimeoutSII the
-    /// pauses around database writes.
+    /// window for the SIII IDN? reply and the pauses around database writes.
     /// </summary>
     private const int ReadTimeoutS4 = 500;
     private const int ReadTimeoutSII = 1000;
@@ -147,11 +147,11 @@ public class SerialPortService : ISerialPortService
                     // SIII: Read all available bytes (without read timeout issues)
                     // SIII may not send \r\n, so read until \x11 or timeout
                     List<byte> responseBytes = new List<byte>();
-                    // Bytes are polled for at most 1000 ms. The loop stops early once the last
-                    // byte is 0x11; otherwise whatever arrived by then is kept.
+                    // Bytes are polled for at most ReadTimeoutSII, 1000 ms. The loop stops early once
+                    // the last byte is 0x11; otherwise whatever arrived by then is kept.
                     DateTime startTime = DateTime.UtcNow;
 
-                    while ((DateTime.UtcNow - startTime).TotalMilliseconds < 1000)
+                    while ((DateTime.UtcNow - startTime).TotalMilliseconds < ReadTimeoutSII)
                     {
                         if (_serialPort.BytesToRead > 0)
                         {
