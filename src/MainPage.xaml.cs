@@ -2,7 +2,6 @@
  * Counts clicks on the page's button, shows the tally in the button text and has the screen reader
  * announce that text.
  */
-using System.CodeDom.Compiler;
 namespace PC.doc_Connect_Maui
 {
     public partial class MainPage : ContentPage

@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Maui.Devices;
 
