@@ -28,7 +28,7 @@ public partial class MainViewModel : ObservableObject
     /// its later calls write to the same log.
     /// </summary>
     private readonly ISerialPortService _serialPortService;
-    private readonly PC.doc_Connect_Maui.Services.IFileService _fileService;
+    private readonly IFileService _fileService;
     private readonly IConfigurationService _configurationService;
     private readonly IDebugLogger _logger;
 
@@ -128,7 +128,7 @@ public partial class MainViewModel : ObservableObject
 
     public MainViewModel(
         ISerialPortService serialPortService,
-        PC.doc_Connect_Maui.Services.IFileService fileService,
+        IFileService fileService,
         IConfigurationService configurationService,
         IDebugLogger logger)
     {
@@ -419,7 +419,7 @@ public partial class MainViewModel : ObservableObject
             // Ticks every 1000 ms and counts elapsed seconds while the read runs. It is stopped
             // and disposed together with the handler removal.
             var elapsedTimer = new System.Timers.Timer(1000);
-            elapsedTimer.Elapsed += (s, e) => { elapsedSeconds++; var _ = currentRecordCount; };
+            elapsedTimer.Elapsed += (s, e) => { elapsedSeconds++; };
             elapsedTimer.Start();
 
             List<string>? dataLines;
@@ -443,8 +443,8 @@ public partial class MainViewModel : ObservableObject
                 _logger.Log("Stopping progress updates...");
                 _serialPortService.ReadProgressChanged -= updateRecordCount;
                 _serialPortService.ReadStatusChanged -= updateStatus;
-                elapsedTimer?.Stop();
-                elapsedTimer?.Dispose();
+                elapsedTimer.Stop();
+                elapsedTimer.Dispose();
                 _logger.Log("Progress updates stopped");
             }
 
